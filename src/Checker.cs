@@ -1,18 +1,27 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Properties = TextModuleMan.Properties;
 
 namespace Textbausteine_tray
 {
     /// <summary>
-    /// Tray-Symbol mit Menü und Lizenz der Anwendung; es gibt davon nur ein Objekt.
+    /// Tray-Symbol mit Menü, Lizenz und Tastenabfrage der Anwendung; es gibt davon nur ein Objekt.
     /// </summary>
     public class Checker
     {
+        /// <summary>
+        /// Ordner für Lizenzdatei, Textbausteindatei und Fehlerprotokoll
+        /// </summary>
+        internal static readonly string appdir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TextModuleMan\\";
+
         private static Checker checker;
 
         private NotifyIcon trayicon = new NotifyIcon();
+
+        private Timer keytimer = new Timer();
 
         /// <summary>
         /// Lizenznehmer und Benutzerzahl, beim Start einmal aus der Lizenzdatei gelesen.
@@ -20,11 +29,26 @@ namespace Textbausteine_tray
         private string lz = "";
         private int uz = 1;
 
+        /// <summary>
+        /// Tasten aus der Konfiguration, beim Start einmal gelesen.
+        /// </summary>
+        private Keys startkey;
+        private Keys previewkey;
+        private Keys insertkey;
+        private int keycount = Properties.Settings.Default.TBKeyCount;
+        private bool strg = Properties.Settings.Default.STRGKey;
+        private bool alt = Properties.Settings.Default.Altkey;
+        private bool shift = Properties.Settings.Default.Shiftkey;
+
+        /// <summary>
+        /// Die zuletzt getippten Buchstaben und Ziffern, höchstens keycount
+        /// </summary>
+        private string buffer = "";
+
+        private bool[] keydown = new bool[256];
+
         private Checker()
         {
-            // Ordner für Lizenzdatei, Textbausteindatei und Fehlerprotokoll
-            string appdir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TextModuleMan\\";
-
             Directory.CreateDirectory(appdir);
 
             if (!File.Exists(appdir + Properties.Settings.Default.TextModuleFile))
@@ -56,6 +80,14 @@ namespace Textbausteine_tray
             trayicon.Text = "Textbausteine";
             trayicon.ContextMenu = menu;
             trayicon.Visible = true;
+
+            Enum.TryParse(Properties.Settings.Default.TBStartKey, out startkey);
+            Enum.TryParse(Properties.Settings.Default.TBPreviewKey, out previewkey);
+            Enum.TryParse(Properties.Settings.Default.TBKeyInsert, out insertkey);
+
+            keytimer.Interval = 20;
+            keytimer.Tick += keytimer_Tick;
+            keytimer.Start();
         }
 
         public static Checker GetCheckerObject()
@@ -66,6 +98,92 @@ namespace Textbausteine_tray
             }
 
             return checker;
+        }
+
+        /// <summary>
+        /// Die Textbausteindatei: im Netzwerkpfad, wenn einer gesetzt ist, sonst im Anwendungsordner
+        /// </summary>
+        internal static string TextModuleFilePath()
+        {
+            string path = Properties.Settings.Default.TextModulePath;
+
+            return (path != "" ? path : appdir) + Properties.Settings.Default.TextModuleFile;
+        }
+
+        internal static XDocument LadeTextbausteine()
+        {
+            return XDocument.Parse(File.ReadAllText(TextModuleFilePath()));
+        }
+
+        /// <summary>
+        /// Der Textbaustein mit diesem Code, Groß- und Kleinschreibung gleich; null, wenn es keinen gibt
+        /// </summary>
+        internal static XElement SucheTextbaustein(XDocument doc, string code)
+        {
+            return doc.Root.Elements("Textbaustein").FirstOrDefault(b => String.Compare((string)b.Attribute("Code"), code, true) == 0);
+        }
+
+        private static bool IsDown(Keys key)
+        {
+            return (NativeMethods.GetAsyncKeyState(key) & 0x8000) != 0;
+        }
+
+        private void keytimer_Tick(object sender, EventArgs e)
+        {
+            for (int i = 8; i < keydown.Length; i++)
+            {
+                bool down = IsDown((Keys)i);
+                bool pressed = down && !keydown[i];
+
+                keydown[i] = down;
+
+                if (pressed)
+                {
+                    KeyPressed((Keys)i);
+                }
+            }
+        }
+
+        private void KeyPressed(Keys key)
+        {
+            if (IsDown(Keys.ControlKey) == strg && IsDown(Keys.Menu) == alt && IsDown(Keys.ShiftKey) == shift && key == startkey)
+            {
+                TextbausteinEinfuegen();
+            }
+            else if (key <= Keys.Z && Char.IsLetterOrDigit((char)key))
+            {
+                buffer += (char)key;
+                buffer = buffer.Substring(Math.Max(0, buffer.Length - keycount));
+
+                return;
+            }
+            else if ((key >= Keys.ShiftKey && key <= Keys.Menu) || (key >= Keys.LShiftKey && key <= Keys.RMenu))
+            {
+                return;
+            }
+
+            buffer = "";
+        }
+
+        /// <summary>
+        /// Ersetzt das längste Ende des Puffers, das Code eines Textbausteins ist, durch dessen Text.
+        /// </summary>
+        private void TextbausteinEinfuegen()
+        {
+            XDocument doc = LadeTextbausteine();
+
+            for (int len = buffer.Length; len > 0; len--)
+            {
+                XElement baustein = SucheTextbaustein(doc, buffer.Substring(buffer.Length - len));
+
+                if (baustein != null)
+                {
+                    NativeMethods.BackSpacePress(baustein.Value, len, IsDown(Keys.LControlKey), IsDown(Keys.LShiftKey), IsDown(Keys.LMenu),
+                        IsDown(Keys.RControlKey), IsDown(Keys.RShiftKey), IsDown(Keys.RMenu));
+
+                    return;
+                }
+            }
         }
 
         private void menuKonfiguration_Click(object sender, EventArgs e)

@@ -36,6 +36,9 @@ namespace Textbausteine_tray
         [DllImport("user32.dll")]
         private static extern void keybd_event(byte key, byte scan, int flags, int extraInfo);
 
+        [DllImport("user32.dll")]
+        internal static extern short GetAsyncKeyState(Keys vKey);
+
         private const int KEYEVENTF_EXTENDEDKEY = 0x1;
         private const int KEYEVENTF_KEYUP = 0x2;
 
