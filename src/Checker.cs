@@ -123,6 +123,25 @@ namespace Textbausteine_tray
             return doc.Root.Elements("Textbaustein").FirstOrDefault(b => String.Compare((string)b.Attribute("Code"), code, true) == 0);
         }
 
+        /// <summary>
+        /// Speichert einen Textbaustein; einer mit gleichem Code bekommt den neuen Text.
+        /// </summary>
+        internal static void SpeichereTextbaustein(string code, string text)
+        {
+            XDocument doc = LadeTextbausteine();
+            XElement baustein = SucheTextbaustein(doc, code);
+
+            if (baustein == null)
+            {
+                baustein = new XElement("Textbaustein", new XAttribute("Code", code));
+                doc.Root.Add(baustein);
+            }
+
+            baustein.Value = text;
+
+            File.WriteAllText(TextModuleFilePath(), doc.ToString());
+        }
+
         private static bool IsDown(Keys key)
         {
             return (NativeMethods.GetAsyncKeyState(key) & 0x8000) != 0;
@@ -146,9 +165,22 @@ namespace Textbausteine_tray
 
         private void KeyPressed(Keys key)
         {
-            if (IsDown(Keys.ControlKey) == strg && IsDown(Keys.Menu) == alt && IsDown(Keys.ShiftKey) == shift && key == startkey)
+            bool modifiers = IsDown(Keys.ControlKey) == strg && IsDown(Keys.Menu) == alt && IsDown(Keys.ShiftKey) == shift;
+
+            if (modifiers && key == startkey)
             {
                 TextbausteinEinfuegen();
+            }
+            else if (modifiers && key == previewkey)
+            {
+                Vorschau();
+            }
+            else if (modifiers && key == insertkey)
+            {
+                using (frm_schnellanlage frm = new frm_schnellanlage(keycount))
+                {
+                    frm.ShowDialog();
+                }
             }
             else if (key <= Keys.Z && Char.IsLetterOrDigit((char)key))
             {
@@ -182,6 +214,21 @@ namespace Textbausteine_tray
                         IsDown(Keys.RControlKey), IsDown(Keys.RShiftKey), IsDown(Keys.RMenu));
 
                     return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Zeigt die Textbausteine; der gewählte wird in das Programm geschrieben, das den Fokus hatte.
+        /// </summary>
+        private void Vorschau()
+        {
+            using (frm_vorschau frm = new frm_vorschau(LadeTextbausteine()))
+            {
+                if (frm.ShowDialog() == DialogResult.OK)
+                {
+                    NativeMethods.SetLastText(frm.Textbaustein, IsDown(Keys.LControlKey), IsDown(Keys.LShiftKey), IsDown(Keys.LMenu),
+                        IsDown(Keys.RControlKey), IsDown(Keys.RShiftKey), IsDown(Keys.RMenu));
                 }
             }
         }

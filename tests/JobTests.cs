@@ -29,7 +29,20 @@ namespace TextModuleMan.Tests
             get { return (ApplicationSettingsBase)typeof(Checker).Assembly.GetType("TextModuleMan.Properties.Settings").GetProperty("Default", all).GetValue(null, null); }
         }
 
+        const string modules = "<Textbausteine><Textbaustein Code=\"MFG\">Mit freundlichen Gruessen, Ihr Team!</Textbaustein>"
+            + "<Textbaustein Code=\"adr\">Hauptstr. 1</Textbaustein></Textbausteine>";
+
         string dir;
+
+        /// <summary>
+        /// The keys are read once, when the Checker starts: a start key that types nothing in xterm.
+        /// </summary>
+        [TestFixtureSetUp]
+        public void StartChecker()
+        {
+            Settings["TBStartKey"] = "Pause";
+            Checker.GetCheckerObject();
+        }
 
         [SetUp]
         public void SetUp()
@@ -129,6 +142,14 @@ namespace TextModuleMan.Tests
                 typeof(FolderBrowserDialog).GetField("selectedPath", all).SetValue(dialog, path);
                 All(f).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
             };
+        }
+
+        /// <summary>
+        /// xdotool's commands that type the keys, each held 100 ms as a person does
+        /// </summary>
+        static string Keys(params string[] keys)
+        {
+            return string.Concat(keys.Select(k => " keydown " + k + " sleep 0.1 keyup " + k + " sleep 0.05"));
         }
 
         static void Run(string command)
@@ -244,6 +265,49 @@ namespace TextModuleMan.Tests
             Assert.AreEqual(new[] { "PC-ANNA" }, files[1]);
             Assert.AreEqual(new string[0], files[2]);
             Assert.AreEqual(new[] { SystemInformation.ComputerName }, files[3]);
+        }
+
+        [Test]
+        public void J6_StartKeyReplacesTheCodeWithItsText()
+        {
+            File.WriteAllText(appdir + "Textbausteine.xml", modules);
+            string output = Path.Combine(dir, "out.txt");
+            Run("xterm -e sh -c \"cat > " + output + "\" & xdotool search --sync --class xterm windowfocus --sync"
+                + Keys("x", "m", "f", "g", "Pause", "Return", "q", "q", "Pause", "Return") + "; sleep 0.5; kill $!");
+            Assert.AreEqual("xMit freundlichen Gruessen, Ihr Team!\nqq\n", File.ReadAllText(output));
+        }
+
+        [Test]
+        public void J7_PreviewListsTheModulesAndChoosingOneClosesIt()
+        {
+            File.WriteAllText(appdir + "Textbausteine.xml", modules);
+            string shown = "";
+            Dialogs(() => Run("xdotool" + Keys("F9")), f =>
+            {
+                ListBox list = (ListBox)Find(f, "lb_textbausteine");
+                list.SelectedIndex = 1;
+                shown = string.Join("|", list.Items.Cast<string>()) + "|" + Find(f, "ed_text").Text;
+                Call(f, "lb_textbausteine_KeyDown", null, new KeyEventArgs(System.Windows.Forms.Keys.Enter));
+                shown += "|" + f.DialogResult + "|" + f.GetType().GetProperty("Textbaustein").GetValue(f, null);
+            });
+            Assert.AreEqual("MFG|adr|Hauptstr. 1|OK|Hauptstr. 1", shown);
+        }
+
+        [Test]
+        public void J8_QuickCreateSavesOrReplacesAModule()
+        {
+            File.WriteAllText(appdir + "Textbausteine.xml", modules);
+            Func<string, string, Action<Form>> create = (code, text) => f =>
+            {
+                Find(f, "ed_code").Text = code;
+                Find(f, "ed_text").Text = text;
+                Click(f, "btn_ok");
+            };
+            Dialogs(() => Run("xdotool" + Keys("F10") + " sleep 0.5" + Keys("F10") + " sleep 0.5" + Keys("F10")),
+                create("gruss", "Guten Tag"), create("ADR", "Am Markt 2"), create("", "nichts"));
+            Assert.AreEqual("<Textbausteine><Textbaustein Code=\"MFG\">Mit freundlichen Gruessen, Ihr Team!</Textbaustein>"
+                + "<Textbaustein Code=\"adr\">Am Markt 2</Textbaustein><Textbaustein Code=\"gruss\">Guten Tag</Textbaustein></Textbausteine>",
+                System.Xml.Linq.XDocument.Load(appdir + "Textbausteine.xml").ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
         }
     }
 }
