@@ -16,9 +16,10 @@ namespace Textbausteine_tray
         static void Main()
         {
 
-            // Both handlers are attached before any other startup step so that errors during
-            // startup are also reported.
+            // The handlers are attached before any other startup step so that errors during
+            // startup are also reported; a domain-level error is also written to unhandled.txt.
             AppDomain.CurrentDomain.UnhandledException+=new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException+=new UnhandledExceptionEventHandler(myCurrentDomain_UnhandledException);
             Application.ThreadException+=new ThreadExceptionEventHandler(Application_ThreadException);
 
             try

@@ -124,9 +124,8 @@ namespace Textbausteine_tray
                 {
                     string line = inputFile.ReadLine();
 
-                    // Empty and one-character lines are skipped, so blank trailing lines never
-                    // become list entries.
-                    if (line != null && line.Length > 1)
+                    // Empty lines are skipped, so blank trailing lines never become list entries.
+                    if (line != null && line.Length > 0)
                     {
                         networkpc.Items.Add(line);
                     };
@@ -144,9 +143,8 @@ namespace Textbausteine_tray
                 // unchanged file.
                 string pname = SystemInformation.ComputerName.ToString();
 
-                // IndexOf compares item objects, so this match is case-sensitive. The same name in
-                // another case gets added a second time.
-                if (networkpc.Items.IndexOf(pname) < 0)
+                // FindStringExact ignores case, so the name stands once in whatever case it was saved.
+                if (networkpc.FindStringExact(pname) < 0)
                 {
                     networkpc.Items.Add(pname);
 
@@ -187,8 +185,7 @@ namespace Textbausteine_tray
                             Properties.Settings.Default.TextModuleFile, ed_netzwerkpfad.Text + Properties.Settings.Default.TextModuleFile, true);
 
                         // The new path is saved only after the copy succeeds. If the copy fails,
-                        // the stored path stays as it was, but the text box already shows the new
-                        // folder.
+                        // the stored path stays as it was and the text box shows it again.
                         Properties.Settings.Default.TextModulePath = ed_netzwerkpfad.Text;
 
                         Properties.Settings.Default.Save();
@@ -196,6 +193,8 @@ namespace Textbausteine_tray
                     catch
                     {
                         MessageBox.Show("Fehler beim Kopieren von: "+ed_netzwerkpfad.Text+Properties.Settings.Default.TextModuleFile);
+
+                        ed_netzwerkpfad.Text = Properties.Settings.Default.TextModulePath;
                     };
                 }
                 else

@@ -50,6 +50,7 @@ namespace TextModuleMan.Tests
             dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
             Settings["TextModulePath"] = "";
+            File.WriteAllText(appdir + "Textbausteine.xml", modules);
         }
 
         static object Call(object target, string method, params object[] args)
@@ -241,6 +242,55 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
+        public void J4_FailedCopyShowsThePathInForceAgain()
+        {
+            File.Delete(appdir + "Textbausteine.xml");
+            List<string> texts = new List<string>();
+            string shown = null;
+            Dialogs(() => Menu("Konfiguration / Lizenz"), f =>
+            {
+                Call(f, "btn_netpath_Click", null, EventArgs.Empty);
+                shown = Find(f, "ed_netzwerkpfad").Text;
+                f.Close();
+            }, Folder(dir), Message(texts));
+            StringAssert.StartsWith("Fehler beim Kopieren von: ", texts.Single());
+            Assert.AreEqual("", shown);
+        }
+
+        /// <summary>
+        /// Opens the dialog on a network path whose netpc.lic holds these lines, and loads the list as a
+        /// network licence does; returns the list, then netpc.lic.
+        /// </summary>
+        string[] LoadNetworkComputers(params string[] lines)
+        {
+            Settings["TextModulePath"] = dir + "/";
+            File.WriteAllLines(Path.Combine(dir, "netpc.lic"), lines);
+            string[] list = null;
+            Dialogs(() => Menu("Konfiguration / Lizenz"), f =>
+            {
+                Call(f, "LadeNetworkPC");
+                list = ((ListBox)Find(f, "networkpc")).Items.Cast<string>().ToArray();
+                f.Close();
+            });
+            return list.Concat(File.ReadAllLines(Path.Combine(dir, "netpc.lic"))).ToArray();
+        }
+
+        [Test]
+        public void J5_LocalComputerInAnotherCaseStandsOnce()
+        {
+            string pname = SystemInformation.ComputerName.ToLower() == SystemInformation.ComputerName
+                ? SystemInformation.ComputerName.ToUpper() : SystemInformation.ComputerName.ToLower();
+            Assert.AreEqual(new[] { pname, pname }, LoadNetworkComputers(pname));
+        }
+
+        [Test]
+        public void J5_OneCharacterNameIsKeptAndEmptyLinesSkipped()
+        {
+            Assert.AreEqual(new[] { "X", SystemInformation.ComputerName, "X", SystemInformation.ComputerName },
+                LoadNetworkComputers("X", ""));
+        }
+
+        [Test]
         public void J5_NetworkComputersAreMirroredInNetpcLic()
         {
             Settings["TextModulePath"] = dir + "/";
@@ -270,7 +320,6 @@ namespace TextModuleMan.Tests
         [Test]
         public void J6_StartKeyReplacesTheCodeWithItsText()
         {
-            File.WriteAllText(appdir + "Textbausteine.xml", modules);
             string output = Path.Combine(dir, "out.txt");
             Run("xterm -e sh -c \"cat > " + output + "\" & xdotool search --sync --class xterm windowfocus --sync"
                 + Keys("x", "m", "f", "g", "Pause", "Return", "q", "q", "Pause", "Return") + "; sleep 0.5; kill $!");
@@ -280,7 +329,6 @@ namespace TextModuleMan.Tests
         [Test]
         public void J7_PreviewListsTheModulesAndChoosingOneClosesIt()
         {
-            File.WriteAllText(appdir + "Textbausteine.xml", modules);
             string shown = "";
             Dialogs(() => Run("xdotool" + Keys("F9")), f =>
             {
@@ -296,7 +344,6 @@ namespace TextModuleMan.Tests
         [Test]
         public void J8_QuickCreateSavesOrReplacesAModule()
         {
-            File.WriteAllText(appdir + "Textbausteine.xml", modules);
             Func<string, string, Action<Form>> create = (code, text) => f =>
             {
                 Find(f, "ed_code").Text = code;
@@ -308,6 +355,27 @@ namespace TextModuleMan.Tests
             Assert.AreEqual("<Textbausteine><Textbaustein Code=\"MFG\">Mit freundlichen Gruessen, Ihr Team!</Textbaustein>"
                 + "<Textbaustein Code=\"adr\">Am Markt 2</Textbaustein><Textbaustein Code=\"gruss\">Guten Tag</Textbaustein></Textbausteine>",
                 System.Xml.Linq.XDocument.Load(appdir + "Textbausteine.xml").ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
+        }
+
+        [Test]
+        public void J9_DomainErrorIsShownAndWrittenToUnhandledTxt()
+        {
+            MethodInfo main = typeof(Checker).Assembly.EntryPoint;
+            List<string> texts = new List<string>();
+            Timer raise = new Timer { Interval = 100 };
+            raise.Tick += delegate
+            {
+                raise.Dispose();
+                Delegate handlers = (Delegate)typeof(AppDomain).GetField("UnhandledException", all).GetValue(AppDomain.CurrentDomain);
+                foreach (Delegate handler in handlers.GetInvocationList().Where(h => h.Method.DeclaringType == main.DeclaringType))
+                {
+                    handler.DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new Exception("J9 Fehler"), false));
+                }
+            };
+            raise.Start();
+            Dialogs(() => main.Invoke(null, null), Message(texts));
+            StringAssert.StartsWith("Whoops!", texts.Single());
+            StringAssert.Contains("Message: J9 Fehler", File.ReadAllText(appdir + "unhandled.txt"));
         }
     }
 }
