@@ -170,7 +170,7 @@ namespace TextModuleMan.Tests
             Process app = Process.Start("mono", exe);
             try
             {
-                Run("sleep 4; xdotool mousemove 12 12 click 3 sleep 1 mousemove 60 43 click 1");
+                Run("sleep 6; xdotool mousemove 12 12 click 3 sleep 1 mousemove 60 43 click 1");
                 Assert.IsTrue(app.WaitForExit(10000), "Beenden ends the program");
             }
             finally
