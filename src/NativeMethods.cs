@@ -47,9 +47,7 @@ namespace Textbausteine_tray
 
         private static byte hibyte(short x)
         {
-            short w = x;
-            w = (short)(w >> 8);
-            return (byte)w;
+            return (byte)(x >> 8);
         }
 
         private static byte lobyte(short x)
@@ -77,7 +75,7 @@ namespace Textbausteine_tray
         }
         internal static void BackSpacePress(string txt, int count, bool lstrg, bool lshift, bool lalt, bool rstrg, bool rshift, bool ralt)
         {
-            short l = 0;
+            short keyscan = 0;
             bool lsh = false;
             if (lstrg)
             {
@@ -105,8 +103,7 @@ namespace Textbausteine_tray
                 KeyUp(Keys.RMenu);
             }
 
-            int i;
-            for (i = 1; i <= count; i++)
+            for (int i = 1; i <= count; i++)
             {
 
                 KeyDown(Keys.Back);
@@ -115,8 +112,8 @@ namespace Textbausteine_tray
 
             foreach (char c in txt)
             {
-                l = VkKeyScan(c);
-                if ((hibyte(l) & 1) != 0)
+                keyscan = VkKeyScan(c);
+                if ((hibyte(keyscan) & 1) != 0)
                 {
                     lsh = true;
                 }
@@ -126,7 +123,7 @@ namespace Textbausteine_tray
                     KeyDown(Keys.LShiftKey);
 
                 }
-                NativeMethods.KeyPress(lobyte(l));
+                NativeMethods.KeyPress(lobyte(keyscan));
                 if (lsh)
                 {
                     KeyUp(Keys.LShiftKey);
@@ -283,11 +280,11 @@ namespace Textbausteine_tray
             switch (key)
             {
                 case Keys.Control:
-                    return 0x11;
+                    return (byte)Keys.ControlKey;
                 case Keys.Shift:
-                    return 0x10;
+                    return (byte)Keys.ShiftKey;
                 case Keys.Alt:
-                    return 0x12;
+                    return (byte)Keys.Menu;
                 default:
                     return (byte)key;
             }

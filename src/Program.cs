@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.IO;
-using System.Data.SqlClient;
 using System.Threading;
 
 namespace Textbausteine_tray
@@ -106,8 +105,7 @@ namespace Textbausteine_tray
             try
             {
                 #region Fehler Details in Datei schreiben
-                Exception runTimeException = null;
-                runTimeException = (Exception)e.ExceptionObject;
+                Exception runTimeException = (Exception)e.ExceptionObject;
 
 
                 ErrorMessage = "++++++++++++++++++++++++++++Unerwarteter Computerfehler++++++++++++++++++++++++++++++++++++++++++++\r\n";

@@ -141,7 +141,7 @@ namespace Textbausteine_tray
                 // The local computer is always put in the list. The file is written back only when
                 // it was missing or lacked this name, so opening the dialog does not rewrite an
                 // unchanged file.
-                string pname = SystemInformation.ComputerName.ToString();
+                string pname = SystemInformation.ComputerName;
 
                 // FindStringExact ignores case, so the name stands once in whatever case it was saved.
                 if (networkpc.FindStringExact(pname) < 0)
@@ -153,7 +153,7 @@ namespace Textbausteine_tray
             }
             else 
             {
-                networkpc.Items.Add(SystemInformation.ComputerName.ToString());
+                networkpc.Items.Add(SystemInformation.ComputerName);
                 SpeichereNetworkPC();
             }
         }
