@@ -12,7 +12,7 @@ using Textbausteine_tray;
 namespace TextModuleMan.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md, through the program's own code as Checker joins it, then
+    /// One test a job of the program, through the program's own code as Checker joins it, then
     /// the faults that the jobs rest on. Runs under Xvfb with HOME in a temporary folder (tests/run).
     /// </summary>
     [TestFixture]
@@ -164,7 +164,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J1_TrayIconMenuBeendenEndsTheProgram()
+        public void TrayIconMenuBeendenEndsTheProgram()
         {
             Process trayer = Process.Start("trayer", "--edge top --align left --widthtype request --height 24");
             Process app = Process.Start("mono", exe);
@@ -184,7 +184,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J2_SavedSettingsComeBackAtTheNextOpening()
+        public void SavedSettingsComeBackAtTheNextOpening()
         {
             List<string> texts = new List<string>();
             Dialogs(() => Menu("Konfiguration / Lizenz"), f =>
@@ -212,7 +212,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J3_LoadingAFolderWithoutALicenceFails()
+        public void LoadingAFolderWithoutALicenceFails()
         {
             string other = Path.Combine(dir, "other");
             Directory.CreateDirectory(other);
@@ -230,7 +230,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J4_NetworkPathTakesTheTextModuleFile()
+        public void NetworkPathTakesTheTextModuleFile()
         {
             Dialogs(() => Menu("Konfiguration / Lizenz"), f =>
             {
@@ -242,7 +242,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J4_FailedCopyShowsThePathInForceAgain()
+        public void FailedCopyShowsThePathInForceAgain()
         {
             File.Delete(appdir + "Textbausteine.xml");
             List<string> texts = new List<string>();
@@ -276,7 +276,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J5_LocalComputerInAnotherCaseStandsOnce()
+        public void LocalComputerInAnotherCaseStandsOnce()
         {
             string pname = SystemInformation.ComputerName.ToLower() == SystemInformation.ComputerName
                 ? SystemInformation.ComputerName.ToUpper() : SystemInformation.ComputerName.ToLower();
@@ -284,14 +284,14 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J5_OneCharacterNameIsKeptAndEmptyLinesSkipped()
+        public void OneCharacterNameIsKeptAndEmptyLinesSkipped()
         {
             Assert.AreEqual(new[] { "X", SystemInformation.ComputerName, "X", SystemInformation.ComputerName },
                 LoadNetworkComputers("X", ""));
         }
 
         [Test]
-        public void J5_NetworkComputersAreMirroredInNetpcLic()
+        public void NetworkComputersAreMirroredInNetpcLic()
         {
             Settings["TextModulePath"] = dir + "/";
             string lic = Path.Combine(dir, "netpc.lic");
@@ -318,7 +318,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J6_StartKeyReplacesTheCodeWithItsText()
+        public void StartKeyReplacesTheCodeWithItsText()
         {
             string output = Path.Combine(dir, "out.txt");
             Run("xterm -e sh -c \"cat > " + output + "\" & xdotool search --sync --class xterm windowfocus --sync"
@@ -327,7 +327,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J7_PreviewListsTheModulesAndChoosingOneClosesIt()
+        public void PreviewListsTheModulesAndChoosingOneClosesIt()
         {
             string shown = "";
             Dialogs(() => Run("xdotool" + Keys("F9")), f =>
@@ -342,7 +342,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J8_QuickCreateSavesOrReplacesAModule()
+        public void QuickCreateSavesOrReplacesAModule()
         {
             Func<string, string, Action<Form>> create = (code, text) => f =>
             {
@@ -358,7 +358,7 @@ namespace TextModuleMan.Tests
         }
 
         [Test]
-        public void J9_DomainErrorIsShownAndWrittenToUnhandledTxt()
+        public void DomainErrorIsShownAndWrittenToUnhandledTxt()
         {
             MethodInfo main = typeof(Checker).Assembly.EntryPoint;
             List<string> texts = new List<string>();
@@ -369,13 +369,13 @@ namespace TextModuleMan.Tests
                 Delegate handlers = (Delegate)typeof(AppDomain).GetField("UnhandledException", all).GetValue(AppDomain.CurrentDomain);
                 foreach (Delegate handler in handlers.GetInvocationList().Where(h => h.Method.DeclaringType == main.DeclaringType))
                 {
-                    handler.DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new Exception("J9 Fehler"), false));
+                    handler.DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new Exception("Testfehler"), false));
                 }
             };
             raise.Start();
             Dialogs(() => main.Invoke(null, null), Message(texts));
             StringAssert.StartsWith("Whoops!", texts.Single());
-            StringAssert.Contains("Message: J9 Fehler", File.ReadAllText(appdir + "unhandled.txt"));
+            StringAssert.Contains("Message: Testfehler", File.ReadAllText(appdir + "unhandled.txt"));
         }
     }
 }
